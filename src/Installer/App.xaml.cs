@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Ixneria.Installer
+{
+    public partial class App : Application
+    {
+    }
+}
