@@ -11,7 +11,9 @@ namespace Ixneria.Updates.Tests
 {
     static class Releases
     {
-        public const string PluginUrl = "https://jalveren.com/downloads/JalveRen-Plugin-3.2.0-Revit2024-Setup.exe";
+        public const string Downloads = "https://jalveren.com/downloads/";
+        public const string Package = "JalveRen-Plugin-3.2.0-Revit2024-Setup.exe";
+        public const string PluginUrl = Downloads + Package;
 
         public static ConverterRelease Plugin(string version = "3.2.0")
         {
@@ -71,8 +73,8 @@ namespace Ixneria.Updates.Tests
 
     public class ReleaseTests
     {
-        const string Downloads = "https://jalveren.com/downloads/";
-        const string Plugin = "JalveRen-Plugin-3.2.0-Revit2024-Setup.exe";
+        const string Downloads = Releases.Downloads;
+        const string Plugin = Releases.Package;
 
         [Theory]
         [InlineData(Downloads + Plugin, "plugin", true)]
@@ -197,7 +199,7 @@ namespace Ixneria.Updates.Tests
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("XDG_OPEN_LOG", log);
             ConverterRelease invalid = Releases.Plugin();
-            invalid.DownloadUrl = "https://jalveren.org/downloads/JalveRen-Plugin-3.2.0-Revit2024-Setup.exe";
+            invalid.DownloadUrl = "https://jalveren.org/downloads/" + Releases.Package;
             ConverterUpdates.OpenDownload(invalid, "plugin");
             ConverterUpdates.OpenDownload(Releases.Plugin(), "plugin");
             for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
