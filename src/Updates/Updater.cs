@@ -149,8 +149,7 @@ namespace Ixneria.Updates
             string manifestUrl = GetManifestUrl(edition);
             return Task.Run<ConverterRelease>(() => {
                 try {
-                    WebRequest request = WebRequest.Create(manifestUrl);
-                    var http = request as HttpWebRequest;
+                    var http = WebRequest.Create(manifestUrl) as HttpWebRequest;
                     if (http == null) return null;
                     http.Timeout = 5000;
                     http.ReadWriteTimeout = 5000;
